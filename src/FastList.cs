@@ -31,7 +31,7 @@ internal class FastList : ListView
     {
         Columns.Add(name, Ui.S(width), right ? HorizontalAlignment.Right : HorizontalAlignment.Left);
     }
-    public void SortBy(int col, bool asc)
+    public void SortBy(int col, bool asc = true)
     {
         sortCol = col; sortAsc = asc;
         ListViewItemSorter = new Sorter(col, asc);

@@ -378,7 +378,7 @@ namespace SpeedDoctor {
 			}
 		}
 
-		public static long Clean(JunkCategory c, int minAgeHours)
+		public static long Clean(JunkCategory c, int minAgeHours = 0)
 		{
 			long freed = 0;
 			if (c.Recycle)
