@@ -54,6 +54,13 @@ namespace SpeedDoctor.Tests
         }
 
         [Fact]
+        public void UninstallRefusesABrokenCommand()
+        {
+            Assert.Throws<InvalidOperationException>(() => AppManager.Uninstall(new InstalledApp { Name = "Broken", Uninstall = "\"/opt/broken/uninst" }));
+            Assert.Throws<InvalidOperationException>(() => AppManager.Uninstall(new InstalledApp { Name = "Empty", Uninstall = "" }));
+        }
+
+        [Fact]
         public void StoreAppsListsAndRemovesPackages()
         {
             string store = Path.Combine(dir, "appx.txt");

@@ -39,6 +39,18 @@ namespace SpeedDoctor.Tests
         }
 
         [Fact]
+        public void TrimProcessAnswersForALiveProcessOnly()
+        {
+            using (var child = Process.Start("sleep", "30"))
+            {
+                Assert.True(Native.TrimProcess(child.Id));
+                child.Kill();
+                child.WaitForExit();
+                Assert.False(Native.TrimProcess(child.Id));
+            }
+        }
+
+        [Fact]
         public void LoopbackConnectionCountsForItsProcess()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -62,14 +74,21 @@ namespace SpeedDoctor.Tests
         {
             const string run = @"Software\Microsoft\Windows\CurrentVersion\Run";
             const string approved = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
-            const string name = "SpeedDoctorTest Realtek audio";
-            using (var k = Registry.CurrentUser.CreateSubKey(run)) k.SetValue(name, "\"/usr/bin/true\" --tray");
+            const string name = "SpeedDoctorTest Realtek audio", sync = "SpeedDoctorTest OneDrive", plain = "SpeedDoctorTest Chat";
+            using (var k = Registry.CurrentUser.CreateSubKey(run))
+            {
+                k.SetValue(name, "\"/usr/bin/true\" --tray");
+                k.SetValue(sync, "/opt/sync/sync.exe /background");
+                k.SetValue(plain, "/opt/chat/chat.exe");
+            }
             try
             {
                 StartupEntry e = StartupManager.Load().Single(x => x.Name == name);
                 Assert.True(e.Keep);
                 Assert.True(e.Enabled);
                 Assert.Equal("/usr/bin/true", e.Exe);
+                Assert.Equal("Keep only if you use file sync", StartupManager.Load().Single(x => x.Name == sync).Advice);
+                Assert.Equal("Not needed at startup - safe to turn off", StartupManager.Load().Single(x => x.Name == plain).Advice);
 
                 StartupManager.SetEnabled(e, false);
                 Assert.False(StartupManager.Load().Single(x => x.Name == name).Enabled);
@@ -81,9 +100,23 @@ namespace SpeedDoctor.Tests
             }
             finally
             {
-                using (var k = Registry.CurrentUser.CreateSubKey(run)) k.DeleteValue(name, false);
+                using (var k = Registry.CurrentUser.CreateSubKey(run))
+                    foreach (var n in new[] { name, sync, plain }) k.DeleteValue(n, false);
                 using (var k = Registry.CurrentUser.CreateSubKey(approved)) k.DeleteValue(name, false);
             }
+        }
+    }
+
+    public class PathHelpTests
+    {
+        [Fact]
+        public void ExtractExeFindsTheProgramInACommand()
+        {
+            Assert.Equal(@"C:\A B\x.exe", PathHelp.ExtractExe("\"C:\\A B\\x.exe\" -q"));
+            Assert.Equal(@"C:\Program Files\Tool\tool.exe", PathHelp.ExtractExe(@"C:\Program Files\Tool\tool.exe /min"));
+            Assert.Equal("/opt/app/run", PathHelp.ExtractExe("/opt/app/run --now"));
+            Assert.Equal(@"C:\x\svc.exe", PathHelp.ExtractExe(@"\??\C:\x\svc.exe"));
+            Assert.Null(PathHelp.ExtractExe("  "));
         }
     }
 }

@@ -5,7 +5,7 @@ stubs="$here/../stubs"
 dotnet build "$here/SpeedDoctor.Tests.csproj" -nologo -v q || exit 1
 export PATH="$stubs/tools:$PATH" LD_LIBRARY_PATH="$stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 out="$here/bin/Debug/net48"
-timeout 900 xvfb-run -a -s "-screen 0 1280x800x24" mono "$out/runner/xunit.console.exe" "$out/SpeedDoctor.Tests.dll" \
+timeout 600 xvfb-run -a -s "-screen 0 1280x800x24" mono "$out/runner/xunit.console.exe" "$out/SpeedDoctor.Tests.dll" \
     -noappdomain -parallel none "$@" > "$out/tests.log" 2>&1
 rc=$?
 cat "$out/tests.log"
