@@ -53,20 +53,17 @@ namespace SpeedDoctor
                     {
                         try
                         {
-                            string path = null, display = null;
+                            string path = null;
                             bool window = false, denied = false;
-                            try
-                            {
-                                path = p.MainModule.FileName;
-                                display = FileInfoOf(path)[0];
-                            }
+                            try { path = p.MainModule.FileName; }
                             catch { denied = true; }
                             try { window = p.MainWindowHandle != IntPtr.Zero; } catch { }
                             string key = path ?? p.ProcessName;
                             AppGroup g;
                             if (!groups.TryGetValue(key, out g))
                             {
-                                g = new AppGroup { Name = key, Path = path, Display = string.IsNullOrEmpty(display) ? p.ProcessName : display, Kind = "Background app" };
+                                string display = FileInfoOf(path)[0];
+                                g = new AppGroup { Name = key, Path = path, Display = display.Length > 0 ? display : p.ProcessName, Kind = "Background app" };
                                 g.Critical = Core.Contains(p.ProcessName);
                                 bool windows = g.Critical || (winDir.Length > 0 && path != null && path.StartsWith(winDir, StringComparison.OrdinalIgnoreCase));
                                 if (PathHelp.HasAny(p.ProcessName, Security) || (denied && !windows)) g.Kind = "Protected";
