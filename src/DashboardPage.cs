@@ -30,7 +30,6 @@ namespace SpeedDoctor
             }
 
             Ui.Stack(this, new Panel(), null, head, live, go);
-            ShowLive();
         }
 
         private static Panel Card(string title, Label value, Meter meter)
