@@ -259,11 +259,13 @@ namespace SpeedDoctor
                 p.BeginErrorReadLine();
                 string o = p.StandardOutput.ReadToEnd();
                 // The timeout only applies after stdout closes, because ReadToEnd blocks until
-                // then. After a kill, -1 is returned if the process has still not exited.
+                // then. After a kill, -1 is returned if the process has still not exited. Once it
+                // has exited, the untimed wait lets the last stderr lines reach the builder.
                 if (!p.WaitForExit(timeoutMs))
                 {
                     try { p.Kill(); } catch { }
                 }
+                else p.WaitForExit();
                 output = (o + err.ToString()).Trim();
                 return p.HasExited ? p.ExitCode : -1;
             }

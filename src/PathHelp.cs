@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace SpeedDoctor
 {
@@ -54,12 +55,24 @@ namespace SpeedDoctor
 
         /// <summary>
         /// Matching uses lowercased substrings, so the words passed in must already be lowercase.
-        /// Short words match inside longer ones, for example "ime" inside "time".
+        /// Short words match inside longer ones, for example "ime" inside "time"; HasWordStart is
+        /// for word lists where that would be wrong.
         /// </summary>
         public static bool HasAny(string text, params string[] words)
         {
             text = (text ?? "").ToLowerInvariant();
             foreach (var w in words) if (text.Contains(w)) return true;
+            return false;
+        }
+
+        /// <summary>
+        /// Like HasAny, but a word only counts where a word of the text starts: after a character
+        /// that is not a letter, or as a capital after a small letter ("MyVPN" holds "vpn").
+        /// </summary>
+        public static bool HasWordStart(string text, params string[] words)
+        {
+            foreach (var w in words)
+                if (Regex.IsMatch(text ?? "", "(?:(?<![A-Za-z])|(?<=[a-z])(?=[A-Z]))(?i:" + Regex.Escape(w) + ")")) return true;
             return false;
         }
     }

@@ -24,6 +24,11 @@ namespace SpeedDoctor
         /// same time.
         /// </summary>
         private bool busy;
+        /// <summary>
+        /// Set when a reload is asked for during a scan, so the current filter and search are
+        /// scanned again once it finishes.
+        /// </summary>
+        private bool again;
         private string flash;
         private DateTime flashUntil;
         private readonly FastList list = new FastList();
@@ -93,7 +98,7 @@ namespace SpeedDoctor
 
         private void Reload()
         {
-            if (busy) return;
+            if (busy) { again = true; return; }
             busy = true;
             // Filter and search are read on the UI thread before the background scan starts, so
             // the scan never touches the controls.
@@ -105,6 +110,7 @@ namespace SpeedDoctor
                     // Cleared in the completion callback, so the next reload can run only after
                     // this one has finished.
                     busy = false;
+                    if (again) { again = false; Reload(); return; }
                     IEnumerable<AppGroup> rows = all;
                     if (mode == 1) rows = rows.Where(g => g.Kind == "Open app");
                     if (mode == 2) rows = rows.Where(g => g.Kind == "Background app");

@@ -402,16 +402,17 @@ namespace SpeedDoctor {
 			if (c.WinUpdate)
 			{
 				// The Windows Update service is stopped so it lets go of files in its download
-				// folder. It is started again in the finally block, but only if this code was the
-				// one that stopped it.
+				// folder. It is started again in the finally block once it has stopped, even if
+				// that took longer than the wait here, but only if this code was the one that
+				// stopped it.
 				try
 				{
 					wu = new ServiceController("wuauserv");
 					if (wu.Status == ServiceControllerStatus.Running)
 					{
 						wu.Stop();
-						wu.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
 						wuStopped = true;
+						wu.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
 					}
 				}
 				catch { }
@@ -458,7 +459,7 @@ namespace SpeedDoctor {
 			{
 				if (wu != null)
 				{
-					if (wuStopped) { try { wu.Start(); } catch { } }
+					if (wuStopped) { try { wu.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30)); wu.Start(); } catch { } }
 					wu.Dispose();
 				}
 			}

@@ -67,7 +67,7 @@ namespace SpeedDoctor
                 var identity = e.Name + " " + e.Description + " " + e.Company + " " + e.Exe;
                 // Keep is tested first, so an entry that matches both this list and the file-sync
                 // words is treated as Keep.
-                if (PathHelp.HasAny(identity, "securityhealth", "defender", "antivirus", "security",
+                if (PathHelp.HasWordStart(identity, "securityhealth", "defender", "antivirus", "security",
                         "realtek", "audio", "synaptics", "touchpad", "elan", "bluetooth", "nvidia", "radeon", "amd ", "intel",
                         "graphics", "dolby", "waves", "driver", "ctfmon", "keyman", "keyboard", "input method", "ime", "language", "pen ", "wacom",
                         "fingerprint", "vpn"))
@@ -138,14 +138,21 @@ namespace SpeedDoctor
         // Resolve a .lnk shortcut to the program it starts.
         private static string ShortcutTarget(string lnk)
         {
+            object shell = null, sc = null;
             try
             {
                 Type t = Type.GetTypeFromProgID("WScript.Shell");
-                object shell = Activator.CreateInstance(t);
-                object sc = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
+                shell = Activator.CreateInstance(t);
+                sc = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
                 return (string)sc.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.GetProperty, null, sc, null);
             }
             catch { return null; }
+            finally
+            {
+                // Both COM objects are released for every shortcut read.
+                if (sc != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(sc);
+                if (shell != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
+            }
         }
 
         private static RegistryKey OpenApproved(StartupEntry e, bool write)
