@@ -7,6 +7,7 @@ namespace SpeedDoctor {
 	using System.Runtime.InteropServices;
 	using System.Windows.Forms;
 	using System.ServiceProcess;
+	using Microsoft.Win32;
 
 	internal static class ServiceManager
 	{
@@ -95,7 +96,7 @@ namespace SpeedDoctor {
 			var backups = BackupNames();
 			// Each controller is disposed after its pass. A service that throws while being read
 			// is skipped, so one bad entry doesn't lose the whole list.
-			foreach (var ctl in System.ServiceProcess.ServiceController.GetServices())
+			foreach (var ctl in ServiceController.GetServices())
 			using (ctl)
 			{
 				try
@@ -104,8 +105,8 @@ namespace SpeedDoctor {
 					var e = new SvcEntry();
 					e.Name = name;
 					ReadStart(e);
-					e.Status = ctl.Status == System.ServiceProcess.ServiceControllerStatus.Running ? "Running"
-						: ctl.Status == System.ServiceProcess.ServiceControllerStatus.Stopped ? "Stopped" : ctl.Status.ToString();
+					e.Status = ctl.Status == ServiceControllerStatus.Running ? "Running"
+						: ctl.Status == ServiceControllerStatus.Stopped ? "Stopped" : ctl.Status.ToString();
 					e.HasBackup = backups.Contains(name);
 					string[] cur;
 					if (curated.TryGetValue(name, out cur))
@@ -130,7 +131,7 @@ namespace SpeedDoctor {
 					if (fi[1].IndexOf("Microsoft", StringComparison.OrdinalIgnoreCase) >= 0) continue;
 					e.Title = ctl.DisplayName;
 					e.Desc = (fi[1].Length > 0 ? "By " + fi[1] + ". " : "") + (fi[0].Length > 0 ? fi[0] : Path.GetFileName(exe));
-					var text = (e.Title + " " + e.Desc + " " + name);
+					var text = e.Title + " " + e.Desc + " " + name;
 					// The keep list is checked first, so a name matching both lists, such as
 					// "intel driver updater", gets "Keep". The "hp " entry has a trailing space to
 					// limit false hits on words that contain "hp".
@@ -153,14 +154,14 @@ namespace SpeedDoctor {
 
 		static string ImagePath(string name)
 		{
-			using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+			using (var k = Registry.LocalMachine.OpenSubKey(
 				@"SYSTEM\CurrentControlSet\Services\" + name))
 			return k == null ? null : Convert.ToString(k.GetValue("ImagePath"));
 		}
 
 		static void ReadStart(SvcEntry e)
 		{
-			using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+			using (var k = Registry.LocalMachine.OpenSubKey(
 				@"SYSTEM\CurrentControlSet\Services\" + e.Name))
 			{
 				if (k == null) return;
@@ -186,7 +187,7 @@ namespace SpeedDoctor {
 		static HashSet<string> BackupNames()
 		{
 			var s = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-			using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(BackupKey))
+			using (var k = Registry.CurrentUser.OpenSubKey(BackupKey))
 				if (k != null)
 					foreach (var v in k.GetValueNames()) s.Add(v);
 			return s;
@@ -206,7 +207,7 @@ namespace SpeedDoctor {
 			// and then Off, never overwrites the saved value, so Restore always goes back to the
 			// state before this tool touched the service. The value looks like "2|1", meaning
 			// start type 2 with delayed start.
-			using (var b = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(BackupKey))
+			using (var b = Registry.CurrentUser.CreateSubKey(BackupKey))
 				if (b.GetValue(e.Name) == null) b.SetValue(e.Name, e.Start + "|" + (e.Delayed ? 1 : 0));
 			// Any start value other than 4 is written as demand (Manual).
 			Sc("config \"" + e.Name + "\" start= " + (start == 4 ? "disabled" : "demand"));
@@ -215,13 +216,13 @@ namespace SpeedDoctor {
 			{
 				try
 				{
-					using (var ctl = new System.ServiceProcess.ServiceController(e.Name))
-						if (ctl.Status != System.ServiceProcess.ServiceControllerStatus.Stopped && ctl.CanStop)
+					using (var ctl = new ServiceController(e.Name))
+						if (ctl.Status != ServiceControllerStatus.Stopped && ctl.CanStop)
 						{
 							// The wait is capped at 20 seconds. On a timeout or failure the new
 							// start type is still saved, and the note tells the user the service
 							// will stop after a restart.
-							ctl.Stop(); ctl.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(20));
+							ctl.Stop(); ctl.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(20));
 						}
 				}
 				catch (Exception ex) { note = " (It will stop after a restart: " + ex.Message + ")"; }
@@ -232,7 +233,7 @@ namespace SpeedDoctor {
 		public static string Restore(SvcEntry e)
 		{
 			string v;
-			using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(BackupKey))
+			using (var k = Registry.CurrentUser.OpenSubKey(BackupKey))
 				v = k == null ? null : Convert.ToString(k.GetValue(e.Name));
 			if (string.IsNullOrEmpty(v))
 				return "There is no saved original setting for " + (e.Title ?? e.Name) + ".";
@@ -246,9 +247,9 @@ namespace SpeedDoctor {
 			Sc("config \"" + e.Name + "\" start= " + s);
 			// The backup is removed only after sc.exe succeeds, because Sc throws on a nonzero
 			// exit code.
-			using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(BackupKey)) k.DeleteValue(e.Name, false);
+			using (var k = Registry.CurrentUser.CreateSubKey(BackupKey)) k.DeleteValue(e.Name, false);
 			if (start == 2)
-				try { using (var ctl = new System.ServiceProcess.ServiceController(e.Name)) { if (ctl.Status == System.ServiceProcess.ServiceControllerStatus.Stopped) ctl.Start(); } } catch { }
+				try { using (var ctl = new ServiceController(e.Name)) { if (ctl.Status == ServiceControllerStatus.Stopped) ctl.Start(); } } catch { }
 			return (e.Title ?? e.Name) + " is back to its original setting.";
 		}
 	}
