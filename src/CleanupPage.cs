@@ -54,9 +54,9 @@ namespace SpeedDoctor
             status.Text = "Scanning for junk files...";
             Ui.Bg(delegate
             {
-                List<JunkCategory> list2 = CleanupManager.Categories();
-                foreach (JunkCategory c in list2) CleanupManager.Measure(c);
-                return list2;
+                List<JunkCategory> categories = CleanupManager.Categories();
+                foreach (JunkCategory c in categories) CleanupManager.Measure(c);
+                return categories;
             }, delegate(List<JunkCategory> found)
             {
                 busy = false;
